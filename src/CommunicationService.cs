@@ -760,7 +760,7 @@ namespace EasyPDF
                     if (report is EasyPDFException)
                     {
                         var ex = report as EasyPDFException;
-                        sc.Errorreport += "EasyPDFxception: " + ex.ErrorMsg + " - " + ex.Message + " - " + ex.OriginalException.Message + " - " + ex.OriginalException.StackTrace + "\n\t - ToString():" + ex.ToString();
+                        sc.Errorreport += "EasyPDFxception: " + ex.ErrorMsg + " - " + ex.Message + " - " + ex.OriginalException?.Message + " - " + ex.OriginalException?.StackTrace + "\n\t - ToString():" + ex.ToString();
                     }
                     else
                     {

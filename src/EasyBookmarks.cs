@@ -158,7 +158,7 @@ namespace EasyPDF
         {
             // Only a front page at index 0 counts, so one stored at any other position returns
             // null even when IsFrontpageSet is true.
-            return this.Count > 0 && this[0].BookmarkType == EasyBookmarkType.FrontPage ? this[0] : null;
+            return this.Count > 0 && this[0].BookmarkType == EasyBookmarkType.Frontpage ? this[0] : null;
         }
         /// <summary>
         /// This searches depth-first. A parent match comes before its children's matches, and
@@ -207,7 +207,7 @@ namespace EasyPDF
             item.delegateIsFrontpageSet = _IsFrontpageSet;
             item.delegateIsTableOfContentSet = _IsTableOfContentSet;
 
-            if (item.BookmarkType == EasyBookmarkType.FrontPage)
+            if (item.BookmarkType == EasyBookmarkType.Frontpage)
                 IsFrontpageSet = true;
             if (item.BookmarkType == EasyBookmarkType.TableOfContent)
                 IsTableOfContentSet = true;
@@ -216,7 +216,7 @@ namespace EasyPDF
 
         protected override void RemoveItem(int index)
         {
-            if (this[index].BookmarkType == EasyBookmarkType.FrontPage)
+            if (this[index].BookmarkType == EasyBookmarkType.Frontpage)
             {
                 IsFrontpageSet = false;
                 // The removed item's delegate points to the owning list's flag setter, so this
@@ -243,7 +243,7 @@ namespace EasyPDF
         {
             this[index].delegateIsFrontpageSet = null;
             this[index].delegateIsTableOfContentSet = null;
-            if (this[index].BookmarkType == EasyBookmarkType.FrontPage)
+            if (this[index].BookmarkType == EasyBookmarkType.Frontpage)
                 IsFrontpageSet = false;
             if (this[index].BookmarkType == EasyBookmarkType.TableOfContent)
                 IsTableOfContentSet = false;
@@ -251,7 +251,7 @@ namespace EasyPDF
             item.delegateIsFrontpageSet = _IsFrontpageSet;
             item.delegateIsTableOfContentSet = _IsTableOfContentSet;
 
-            if (item.BookmarkType == EasyBookmarkType.FrontPage)
+            if (item.BookmarkType == EasyBookmarkType.Frontpage)
                 IsFrontpageSet = true;
             if (item.BookmarkType == EasyBookmarkType.TableOfContent)
                 IsTableOfContentSet = true;

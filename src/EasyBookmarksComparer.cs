@@ -1,4 +1,5 @@
 using EasyPDF.Resources;
+using EasyPDF.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;

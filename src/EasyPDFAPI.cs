@@ -240,7 +240,7 @@ namespace EasyPDF
 		/// Shared by both families. It must decode to exactly 32 bytes for the _rj methods and to
 		/// at least 32 bytes for the _aes methods.
 		/// </summary>
-		private static string key = "BASE64_ENCRYPTION_KEY_PLACEHOLDER";
+		private static string key = "uoJXQmCWuSZEIVUYXG+00GeJKCHTgAe3pVxJrauFr3Q=";
 
 		/// <summary>
 		/// A single stored IV. It is 16 bytes if used with the _aes methods and 32 bytes with the

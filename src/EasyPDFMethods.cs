@@ -1,5 +1,3 @@
-using EasyPDF.Extensions;
-using EasyPDF.Readers;
 using Newtonsoft.Json;
 using Syncfusion.OCRProcessor;
 using Syncfusion.Pdf;

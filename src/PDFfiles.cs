@@ -86,7 +86,7 @@ namespace EasyPDF
 
         private void updateProgressInfo(Reporting.EasyProcessType processType, int completed, int total, EasyPDFStatusMessage statusMessage, string extramassage = "", bool immediately = false)
         {
-            ProgressStatus.UpdateProcesStatus(processType, completed, total, statusMessage, extramassage: extramassage);
+            ProgressStatus.UpdateProcesStatus(processType, completed, total, statusMessage, extraMessage: extramassage);
             // With periodic submission on, reports are batched unless immediately is set.
             if (immediately || !ProgressStatus.SubmitPeriodic)
                 ProgressStatus.SubmitProgressReport();

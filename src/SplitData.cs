@@ -8,7 +8,6 @@ using Syncfusion.Pdf.Parsing;
 using Syncfusion.Pdf.Graphics;
 using System.IO;
 using Syncfusion.Pdf.Interactive;
-using Syncfusion.Pdf.Lists;
 
 
 namespace EasyPDF
