@@ -87,8 +87,8 @@ namespace EasyPDF
 
 			// The CryptoStream strips the PKCS7 padding itself. A wrong key or IV surfaces here as
 			// a CryptographicException.
-			csDecrypt.Read(fromEncrypt, 0, fromEncrypt.Length);
-			return UTF8Encoding.UTF8.GetString(fromEncrypt);
+			int length = csDecrypt.Read(fromEncrypt, 0, fromEncrypt.Length);
+			return UTF8Encoding.UTF8.GetString(fromEncrypt, 0, length);
 		}
 
 		/// <summary>
