@@ -657,7 +657,7 @@ namespace EasyPDF
             pdfFiles.ProgressUpdate += ProgressStatus_ProgressUpdate;
             foreach (String filename in pdfFilenames)
                 pdfFiles.Add(new PDFfile() { OriginalFullPathName = filename });
-            string outputFilename = pdfFiles.Merge(dstFilename, bOptimizeResources: false,  bMergeAnnexFile: true);
+            string outputFilename = pdfFiles.Merge(dstFilename, memoryOptimised: false);
             pdfFiles.ProgressUpdate -= ProgressStatus_ProgressUpdate;
             pdfFiles.DisposeAll();
             pdfFiles.Clear();
@@ -670,7 +670,7 @@ namespace EasyPDF
         public string MergePDFs(PDFfiles pdfFiles, string dstFilename = null)
         {
             pdfFiles.ProgressUpdate += ProgressStatus_ProgressUpdate;
-            string outputFilename = pdfFiles.Merge(dstFilename, bOptimizeResources: false, bMergeAnnexFile: true);
+            string outputFilename = pdfFiles.Merge(dstFilename, memoryOptimised: false);
             pdfFiles.ProgressUpdate -= ProgressStatus_ProgressUpdate;
             return outputFilename;
         }
@@ -735,7 +735,7 @@ namespace EasyPDF
                         do
                         {
                             destfilename = Path.Combine(dstDirectoryPath, splitData.ResultingFilename);
-                            if (s++ > 0) { destfilename = destfilename + "(" + s.ToString() + ")"; };
+                            if (s++ > 0) { destfilename = (Path.GetExtension(destfilename).ToLower() == ".pdf" ? destfilename.Substring(0, destfilename.Length - 4) : destfilename) + "(" + s.ToString() + ")"; };
                             if (Path.GetExtension(destfilename).ToLower() != ".pdf") destfilename = destfilename + ".pdf";
                         } while (File.Exists(destfilename));
 
