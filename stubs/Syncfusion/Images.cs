@@ -91,7 +91,7 @@ namespace Syncfusion.Pdf
         {
             var f = Deref(d.Elements["/Filter"]);
             var filter = (f is PS.PdfArray fa ? fa.Elements[fa.Elements.Count - 1] : f)?.ToString();
-            if (filter == "/DCTDecode") return new Bitmap(Image.FromStream(new MemoryStream(d.Stream.Value)));
+            if (filter == "/DCTDecode") using (var jpeg = Image.FromStream(new MemoryStream(d.Stream.Value))) return new Bitmap(jpeg);
             if (filter != null && filter != "/FlateDecode" && filter != "/LZWDecode") return null;
             byte[] data = filter == null ? d.Stream.Value : d.Stream.UnfilteredValue;
             int w = d.Elements.GetInteger("/Width"), h = d.Elements.GetInteger("/Height");

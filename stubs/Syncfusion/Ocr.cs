@@ -32,29 +32,31 @@ namespace Syncfusion.OCRProcessor
                 PdfPageBase page = document.Pages[i];
                 foreach (PdfImageInfo info in page.ImagesInfo)
                 {
-                    var image = info.Image;
-                    if (image == null) { HasUnsupportedImages = true; continue; }
-                    string file = Path.Combine(folder, Guid.NewGuid().ToString("N")).Replace('\\', '/');
-                    try
+                    using (var image = info.Image)
                     {
-                        image.Save(file + ".png", ImageFormat.Png);
-                        string args = string.Format(CultureInfo.InvariantCulture, "\"{0}.png\" \"{0}\" {1}--tessdata-dir \"{2}\" --dpi {3} -c textonly_pdf=1 -c tessedit_create_pdf=1 -c tessedit_create_txt=1",
-                            file, string.IsNullOrEmpty(Settings.Language) ? "" : "-l " + Settings.Language + " ", tessdataPath.Replace('\\', '/'), (int)Math.Round(image.Height / (info.Bounds.Height / 72)));
-                        var start = new ProcessStartInfo("tesseract", args) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
-                        start.EnvironmentVariables["OMP_THREAD_LIMIT"] = "1";
-                        using (var p = Process.Start(start))
+                        if (image == null) { HasUnsupportedImages = true; continue; }
+                        string file = Path.Combine(folder, Guid.NewGuid().ToString("N")).Replace('\\', '/');
+                        try
                         {
-                            p.StandardOutput.ReadToEndAsync();
-                            string errors = p.StandardError.ReadToEnd();
-                            p.WaitForExit();
-                            if (p.ExitCode != 0) throw new Exception("Tesseract failed: " + errors);
+                            image.Save(file + ".png", ImageFormat.Png);
+                            string args = string.Format(CultureInfo.InvariantCulture, "\"{0}.png\" \"{0}\" {1}--tessdata-dir \"{2}\" --dpi {3} -c textonly_pdf=1 -c tessedit_create_pdf=1 -c tessedit_create_txt=1",
+                                file, string.IsNullOrEmpty(Settings.Language) ? "" : "-l " + Settings.Language + " ", tessdataPath.Replace('\\', '/'), (int)Math.Round(image.Height / (info.Bounds.Height / 72)));
+                            var start = new ProcessStartInfo("tesseract", args) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+                            start.EnvironmentVariables["OMP_THREAD_LIMIT"] = "1";
+                            using (var p = Process.Start(start))
+                            {
+                                p.StandardOutput.ReadToEndAsync();
+                                string errors = p.StandardError.ReadToEnd();
+                                p.WaitForExit();
+                                if (p.ExitCode != 0) throw new Exception("Tesseract failed: " + errors);
+                            }
+                            text.Append(File.ReadAllText(file + ".txt"));
+                            page.Owner.Change(() => Overlay(page.Page, info.Matrix, file + ".pdf"));
                         }
-                        text.Append(File.ReadAllText(file + ".txt"));
-                        page.Owner.Change(() => Overlay(page.Page, info.Matrix, file + ".pdf"));
-                    }
-                    finally
-                    {
-                        foreach (var ext in new[] { ".png", ".pdf", ".txt" }) File.Delete(file + ext);
+                        finally
+                        {
+                            foreach (var ext in new[] { ".png", ".pdf", ".txt" }) File.Delete(file + ext);
+                        }
                     }
                 }
             }

@@ -9,7 +9,6 @@ using PdfSharp.Drawing;
 using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
 using Syncfusion.Pdf.Graphics;
-using Syncfusion.Pdf.Interactive;
 using static Syncfusion.Pdf.PageImages;
 using PS = PdfSharp.Pdf;
 
@@ -53,8 +52,8 @@ namespace Syncfusion.Pdf
             var paint = new StringBuilder("\nQ\n");
             for (int i = 0; i < rects.Count; i++)
             {
-                var c = marks[i].FillColor.Values?.Cast<object>().ToArray();
-                paint.AppendFormat(CultureInfo.InvariantCulture, c?.Length == 3 ? "q {0} {1} {2} rg " : c?.Length == 1 ? "q {0} g " : "q 0 g ", c);
+                var c = marks[i].FillColor.Values?.Cast<object>().ToArray() ?? new object[0];
+                paint.AppendFormat(CultureInfo.InvariantCulture, c.Length == 3 ? "q {0} {1} {2} rg " : c.Length == 1 ? "q {0} g " : "q 0 g ", c);
                 paint.AppendFormat(CultureInfo.InvariantCulture, "{0} {1} {2} {3} re f Q\n", rects[i].X, rects[i].Y, rects[i].Width, rects[i].Height);
             }
             page.Contents.ReplaceContent(new CSequence()).Stream.Value = new[] { (byte)'q', (byte)'\n' }.Concat(seq.ToContent()).Concat(Encoding.ASCII.GetBytes(paint.ToString())).ToArray();
