@@ -30,7 +30,8 @@ namespace EasyPDF.Example
                 MustApplyStamp = true, MustApplyPageNumbers = true, AnnexLine = "Bilag", AnnexNumber = "1"
             }));
 
-            Configuration.Instance.RenewCapabilities().Wait();
+            // The library checks its OCR data in the background after renewing its licence.
+            for (int i = 0; i < 20 && !Configuration.Instance.OCREnabled; i++) System.Threading.Thread.Sleep(500);
             if (!Configuration.Instance.OCREnabled)
             {
                 Console.WriteLine("ocr: not enabled");

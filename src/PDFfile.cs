@@ -271,8 +271,8 @@ namespace EasyPDF
                     foreach (PdfImageInfo info in page.ImagesInfo)
                     {
                         if (token.IsCancellationRequested || ContainsLowDPIImages) return;
-                        Image image = info.Image;
-                        ContainsLowDPIImages = image != null && image.Height / (info.Bounds.Height / 72) < threshold;
+                        using (Image image = info.Image)
+                            ContainsLowDPIImages = image != null && image.Height / (info.Bounds.Height / 72) < threshold;
                     }
             });
             if (wait) check.Wait(); else backgroundTask = check;
