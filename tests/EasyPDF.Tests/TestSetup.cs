@@ -2,27 +2,27 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
-namespace System.Runtime.CompilerServices
-{
-    [AttributeUsage(AttributeTargets.Method)]
-    internal sealed class ModuleInitializerAttribute : Attribute { }
-}
+[assembly: TestFramework("EasyPDF.Tests.TestSetup", "EasyPDF.Tests")]
 
 namespace EasyPDF.Tests
 {
     /// <summary>
-    /// Before any test touches the library: its settings live in a folder of the test run whose
-    /// config.conf points UrlToApi at the service stand-in's port, so no request leaves this machine.
+    /// Before any test touches the library (xunit creates the test framework first): its settings live
+    /// in a folder of the test run whose config.conf points UrlToApi at the service stand-in's port,
+    /// so no request leaves this machine.
     /// </summary>
-    internal static class TestSetup
+    public class TestSetup : XunitTestFramework
     {
         internal static int Port;
 
-        [ModuleInitializer]
-        internal static void PointSettingsAtStandIn()
+        public TestSetup(IMessageSink messageSink) : base(messageSink)
         {
+            if (Port != 0)
+                return;
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
