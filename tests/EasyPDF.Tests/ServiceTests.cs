@@ -96,6 +96,7 @@ namespace EasyPDF.Tests
         public async Task RenewCapabilitiesIsRefusedLeavesTheTemplatesOffAndStillRefreshes()
         {
             var config = Configuration.Instance;
+            config.EnsureRenewed(); // the renew the constructor queued runs first, as the library's callers wait for it
             config.Templates = new List<string>();
             bool refreshed = false;
             EventHandler handler = (s, e) => refreshed = true;
