@@ -131,6 +131,13 @@ namespace Syncfusion.Pdf.Interactive
         internal abstract void AddTo(PdfPageBase page);
 
         internal static PS.PdfArray Array(PS.PdfDocument d, double[] values) => new PS.PdfArray(d, values.Select(v => (PS.PdfItem)new PS.PdfReal(v)).ToArray());
+
+        /// <summary>Bounds in points from the page's top left corner as a rectangle in the page's user space.</summary>
+        internal static PS.PdfRectangle Rect(PS.PdfPage p, RectangleF bounds)
+        {
+            var box = p.MediaBox;
+            return new PS.PdfRectangle(new XPoint(box.X1 + bounds.Left, box.Y2 - bounds.Bottom), new XPoint(box.X1 + bounds.Right, box.Y2 - bounds.Top));
+        }
     }
 
     public partial class PdfUriAnnotation : PdfAnnotation
@@ -142,8 +149,7 @@ namespace Syncfusion.Pdf.Interactive
         internal override void AddTo(PdfPageBase page)
         {
             var p = page.Page;
-            var box = p.MediaBox;
-            var link = p.AddWebLink(new PS.PdfRectangle(new XPoint(box.X1 + bounds.Left, box.Y2 - bounds.Bottom), new XPoint(box.X1 + bounds.Right, box.Y2 - bounds.Top)), uri);
+            var link = p.AddWebLink(Rect(p, bounds), uri);
             if (Border?.Values != null) link.Elements["/Border"] = Array(p.Owner, Border.Values);
             if (Color.Values != null) link.Elements["/C"] = Array(p.Owner, Color.Values);
             if (InnerColor.Values != null) link.Elements["/IC"] = Array(p.Owner, InnerColor.Values);
@@ -217,6 +223,13 @@ namespace Syncfusion.Pdf.Interactive
 
     internal static class Flattener
     {
+        /// <summary>Removes every entry of array that refers to item.</summary>
+        internal static void RemoveFrom(PS.PdfArray array, PS.PdfDictionary item)
+        {
+            for (int i = array.Elements.Count - 1; i >= 0; i--)
+                if (array.Elements.GetDictionary(i) == item) array.Elements.RemoveAt(i);
+        }
+
         /// <summary>Draws the annotations' normal appearances into the page's content and removes them from the page.</summary>
         internal static void Flatten(PdfPageBase page, List<PS.PdfDictionary> annots)
         {
@@ -228,8 +241,7 @@ namespace Syncfusion.Pdf.Interactive
             var content = new StringBuilder();
             foreach (var a in annots)
             {
-                for (int i = array.Elements.Count - 1; i >= 0; i--)
-                    if (array.Elements.GetDictionary(i) == a) array.Elements.RemoveAt(i);
+                RemoveFrom(array, a);
                 if ((a.Elements.GetInteger("/F") & 2) != 0) continue;
                 var ap = a.Elements.GetDictionary("/AP")?.Elements.GetDictionary("/N");
                 if (ap != null && ap.Stream == null) ap = ap.Elements.GetDictionary(a.Elements.GetName("/AS"));
@@ -308,9 +320,7 @@ namespace Syncfusion.Pdf.Parsing
                         var onPage = widgets.Where(w => annots != null && Enumerable.Range(0, annots.Elements.Count).Any(i => annots.Elements.GetDictionary(i) == w)).ToList();
                         if (onPage.Count > 0) Interactive.Flattener.Flatten(page, onPage);
                     }
-                    var fields = AcroForm.Elements.GetArray("/Fields");
-                    for (int i = fields.Elements.Count - 1; i >= 0; i--)
-                        if (fields.Elements.GetDictionary(i) == Dict) fields.Elements.RemoveAt(i);
+                    Interactive.Flattener.RemoveFrom(AcroForm.Elements.GetArray("/Fields"), Dict);
                 });
             }
         }

@@ -1,7 +1,6 @@
 // Stands in for Syncfusion's PDF library (Syncfusion.Pdf.Base): page size, rubber stamp annotations and page labels, done with PDFsharp.
 using System;
 using System.Drawing;
-using System.Linq;
 using PSA = PdfSharp.Pdf.Annotations;
 using Syncfusion.Pdf.Graphics;
 using PS = PdfSharp.Pdf;
@@ -80,7 +79,6 @@ namespace Syncfusion.Pdf.Interactive
         {
             var p = page.Page;
             var d = p.Owner;
-            var box = p.MediaBox;
             // The template's page imported into this document, then taken out of its page tree and kept as a form XObject.
             var copy = d.Pages.Add(Appearance.Normal.Source.ImportCopy().Pages[Appearance.Normal.Index]);
             d.Pages.Remove(copy);
@@ -95,7 +93,7 @@ namespace Syncfusion.Pdf.Interactive
             ap.Elements["/N"] = form.Reference;
             var a = new PSA.PdfRubberStampAnnotation(d)
             {
-                Rectangle = new PS.PdfRectangle(new PdfSharp.Drawing.XPoint(box.X1 + bounds.Left, box.Y2 - bounds.Bottom), new PdfSharp.Drawing.XPoint(box.X1 + bounds.Right, box.Y2 - bounds.Top)),
+                Rectangle = Rect(p, bounds),
                 Contents = Text,
                 Subject = Subject,
                 Flags = (PSA.PdfAnnotationFlags)AnnotationFlags
@@ -113,11 +111,6 @@ namespace Syncfusion.Pdf.Interactive
 
     public partial class PdfLoadedAnnotationCollection
     {
-        public void Remove(PdfLoadedAnnotation annotation) => page.Owner.Change(() =>
-        {
-            var annots = page.Page.Elements.GetArray("/Annots");
-            for (int i = annots.Elements.Count - 1; i >= 0; i--)
-                if (annots.Elements.GetDictionary(i) == annotation.Dict) annots.Elements.RemoveAt(i);
-        });
+        public void Remove(PdfLoadedAnnotation annotation) => page.Owner.Change(() => Flattener.RemoveFrom(page.Page.Elements.GetArray("/Annots"), annotation.Dict));
     }
 }

@@ -26,18 +26,12 @@ namespace EasyPDF.Tests
                     g.DrawString(text, new XFont("DejaVu Sans", 20), XBrushes.Black, 72, 100);
                     if (d.PageCount == 1) draw?.Invoke(g);
                 }
-            var annots = new PdfArray(d);
             foreach (var mark in marks)
             {
-                var a = new PdfDictionary(d);
-                a.Elements["/Type"] = new PdfName("/Annot");
-                a.Elements["/Subtype"] = new PdfName("/Redact");
+                var a = TestPdf.Annotate(d.Pages[0], "/Redact");
                 a.Elements["/Rect"] = new PdfRectangle(mark);
                 a.Elements["/IC"] = new PdfArray(d, new PdfReal(1), new PdfReal(0), new PdfReal(0));
-                d.Internals.AddObject(a);
-                annots.Elements.Add(a.Reference);
             }
-            d.Pages[0].Elements["/Annots"] = annots;
             string path = Path.GetTempFileName() + ".pdf";
             d.Save(path);
             return path;
