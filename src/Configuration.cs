@@ -87,8 +87,9 @@ namespace EasyPDF
 
         /// <summary>
         /// Blocks until one renew has completed. RenewCapabilities sets _isRenewInProgress first
-        /// and clears it at the end, so a renew already queued by the constructor is waited for
-        /// rather than started a second time. The method always returns true.
+        /// and clears it at the end or when the reply is not JSON, so a renew already queued by
+        /// the constructor is waited for rather than started a second time. The method returns
+        /// true, or throws the error of a renew it started itself.
         /// </summary>
         internal bool EnsureRenewed()
         {
@@ -220,38 +221,42 @@ namespace EasyPDF
         {
             initConfig();
 
-            try
+            // Renew writes settings on the queue worker while callers read and write them.
+            lock (LockInit)
             {
-                string retvalue = null;
-
-                if (userConfigState.ContainsKey(key))
+                try
                 {
-                    retvalue = userConfigState[key];
+                    string retvalue = null;
+
+                    if (userConfigState.ContainsKey(key))
+                    {
+                        retvalue = userConfigState[key];
+                    }
+
+                    if (retvalue == null)
+                    {
+                        retvalue = this.getDefaultValue(key);
+
+                        // The firstrun date and uniqIdentifier GUID are generated anew on every
+                        // default lookup. They are pinned into the user state on first read so that
+                        // they stay stable and get saved.
+                        if (key == firstrun || key == uniqIdentifier)
+                            userConfigState[key] = retvalue;
+                    }
+
+                    if (retvalue == null)
+                    {
+                        throw new EasyPDFException(31, "Key: " + key + " does not exist");
+                    }
+
+                    return retvalue;
                 }
-
-                if (retvalue == null)
+                catch (Exception ex)
                 {
-                    retvalue = this.getDefaultValue(key);
-
-                    // The firstrun date and uniqIdentifier GUID are generated anew on every
-                    // default lookup. They are pinned into the user state on first read so that
-                    // they stay stable and get saved.
                     if (key == firstrun || key == uniqIdentifier)
-                        userConfigState[key] = retvalue;
+                        userConfigState[key] = getDefaultValue(key);
+                    return getDefaultValue(key);
                 }
-
-                if (retvalue == null)
-                {
-                    throw new EasyPDFException(31, "Key: " + key + " does not exist");
-                }
-
-                return retvalue;
-            }
-            catch (Exception ex)
-            {
-                if (key == firstrun || key == uniqIdentifier)
-                    userConfigState[key] = getDefaultValue(key);
-                return getDefaultValue(key);
             }
         }
 
@@ -264,18 +269,21 @@ namespace EasyPDF
         {
             initConfig();
 
-            if (userConfigState.ContainsKey(key))
+            lock (LockInit)
             {
-                if (value == null)
+                if (userConfigState.ContainsKey(key))
                 {
-                    userConfigState.Remove(key);
-                    return;
-                }
+                    if (value == null)
+                    {
+                        userConfigState.Remove(key);
+                        return;
+                    }
 
-                userConfigState[key] = value;
+                    userConfigState[key] = value;
+                }
+                else
+                    userConfigState.Add(key, value);
             }
-            else
-                userConfigState.Add(key, value);
         }
 
         /// <summary>
@@ -303,19 +311,20 @@ namespace EasyPDF
             {
                 lock (LockInit)
                 {
-                    if (serversideConfigState != null)
-                        return;
-
-                    serversideConfigState = new Dictionary<string, string>();
+                    if (serversideConfigState == null)
+                        serversideConfigState = new Dictionary<string, string>();
                 }
             }
 
-            if (serversideConfigState.ContainsKey(key))
+            lock (LockInit)
             {
-                serversideConfigState[key] = value;
+                if (serversideConfigState.ContainsKey(key))
+                {
+                    serversideConfigState[key] = value;
+                }
+                else
+                    serversideConfigState.Add(key, value);
             }
-            else
-                serversideConfigState.Add(key, value);
         }
 
         private void setSetServerConfigurations(string key, float value)
@@ -586,7 +595,7 @@ namespace EasyPDF
 
         private static string _uiversion;
 
-        static Object _instancelock;
+        static Object _instancelock = new object();
 
         private ManualResetEventSlim _ocrDownloadEventSlim;
 
@@ -1303,16 +1312,19 @@ namespace EasyPDF
             {
                 List<string> allines = new List<string>(userConfigState.Count + 1);
 
-                foreach (var kvp in userConfigState)
+                lock (LockInit)
                 {
-                    if (kvp.Key.ToLower() == "licensekey" && kvp.Value.ToLower() == "trial")
-                        continue;
+                    foreach (var kvp in userConfigState)
+                    {
+                        if (kvp.Key.ToLower() == "licensekey" && kvp.Value.ToLower() == "trial")
+                            continue;
 
-                    if (getDefaultValue(kvp.Key) == kvp.Value)
-                        continue;
+                        if (getDefaultValue(kvp.Key) == kvp.Value)
+                            continue;
 
-                    string line = kvp.Key + "=" + kvp.Value;
-                    allines.Add(line);
+                        string line = kvp.Key + "=" + kvp.Value;
+                        allines.Add(line);
+                    }
                 }
 
                 File.WriteAllLines(appDataFolder + @"\config.conf", allines);
@@ -1368,9 +1380,12 @@ namespace EasyPDF
             }
 
 
-            if (serversideConfigState.ContainsKey(key))
+            lock (LockInit)
             {
-                return serversideConfigState[key] ?? "";
+                if (serversideConfigState.ContainsKey(key))
+                {
+                    return serversideConfigState[key] ?? "";
+                }
             }
 
             
@@ -1488,6 +1503,7 @@ namespace EasyPDF
         /// <summary>
         /// With no usable reply (a failed request, or 3 characters or fewer), no server value
         /// changes, but the state is still marked renewed and ConfigurationRefreshed is raised.
+        /// A longer reply that is not JSON throws before anything is applied or marked renewed.
         /// </summary>
         public async Task RenewCapabilities(bool force = false)
         {
@@ -1517,9 +1533,19 @@ namespace EasyPDF
             
             if (!string.IsNullOrWhiteSpace(json) && json.Length > 3)
             {
-                JsonConvert.PopulateObject(json, pro,
-                    new JsonSerializerSettings()
-                        {NullValueHandling = NullValueHandling.Ignore, MissingMemberHandling = MissingMemberHandling.Ignore});
+                try
+                {
+                    JsonConvert.PopulateObject(json, pro,
+                        new JsonSerializerSettings()
+                            {NullValueHandling = NullValueHandling.Ignore, MissingMemberHandling = MissingMemberHandling.Ignore});
+                }
+                catch
+                {
+                    // A reply that is not JSON ends the renew here. The flag is cleared first, so
+                    // EnsureRenewed does not wait for it forever.
+                    _isRenewInProgress = false;
+                    throw;
+                }
 
                 #region urltoapi
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace EasyPDF.Tests
@@ -28,6 +30,22 @@ namespace EasyPDF.Tests
             {
                 config.setConfigurations("companyName", before);
                 config.SaveConfiguration();
+            }
+        }
+
+        [Fact]
+        public void SettingsSetFromSeveralThreadsAtOnceAreAllKept()
+        {
+            var config = Configuration.Instance;
+            var keys = Enumerable.Range(0, 100000).Select(i => "parallel" + i).ToList();
+            try
+            {
+                Parallel.ForEach(keys, k => config.setConfigurations(k, "set"));
+                Assert.All(keys, k => Assert.Equal("set", config.getConfiguration(k)));
+            }
+            finally
+            {
+                keys.ForEach(k => config.setConfigurations(k, null));
             }
         }
 

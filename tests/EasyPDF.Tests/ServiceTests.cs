@@ -5,8 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using StampService;
 using Xunit;
@@ -106,6 +109,34 @@ namespace EasyPDF.Tests
             Assert.True(refreshed);
             Assert.Empty(config.Templates);
             Assert.Contains(" getCapabilities ", File.ReadAllText(standIn.Log));
+        }
+
+        [Fact]
+        public async Task RenewWithAReplyThatIsNotJsonThrowsAndClearsItsInProgressFlag()
+        {
+            var config = Configuration.Instance;
+            config.EnsureRenewed();
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            _ = Task.Run(() =>
+            {
+                var ctx = listener.GetContext();
+                string iv = new StreamReader(ctx.Request.InputStream).ReadToEnd().Substring(3, 24);
+                byte[] body = Encoding.UTF8.GetBytes(Encryption.Encrypt_aes("not json", iv));
+                ctx.Response.OutputStream.Write(body, 0, body.Length);
+                ctx.Response.Close();
+            });
+            string url = CommunicationService.UrlToApi;
+            CommunicationService.UrlToApi = $"http://127.0.0.1:{port}/enc.php";
+            try { await Assert.ThrowsAnyAsync<JsonException>(() => config.RenewCapabilities()); }
+            finally { CommunicationService.UrlToApi = url; listener.Stop(); }
+            // EnsureRenewed waits while this flag is set
+            Assert.False((bool)typeof(Configuration).GetField("_isRenewInProgress", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         }
 
         [Fact]
