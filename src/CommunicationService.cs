@@ -47,7 +47,7 @@ namespace EasyPDF
                 _urlToApi = value;
             }
         }
-        internal static string UrlToOCRData = "http://api.stampservice.example/files/ocr/";
+        internal static string UrlToOCRData = "https://api.stampservice.example/files/ocr/";
         private static HttpClient client = new HttpClient { Timeout = new TimeSpan(0, 1, 0) };
 
         static string currentUserEmail;
@@ -128,6 +128,8 @@ namespace EasyPDF
                 //Clean up on error reponse from webserver
                 if (dstFilename != null)
                 {
+                    dstStream?.Dispose();
+                    dstStream = null;
                     if (File.Exists(dstFilename)) File.Delete(dstFilename);
                     dstFilename = null;
                 }
@@ -179,42 +181,45 @@ namespace EasyPDF
 
                 int firstPageNB = options.PageNumberStart;
 
-                Parallel.For(
-                    0,
-                    numberOfTasks,
-                    (int i, ParallelLoopState loopState) =>
-                    {
-                        Task<string> task;
-                        lock (options)
-                        {
-                            if (i == numberOfTasks - 1)
-                            {
-                                //On the last task, use the remaining pages, not one page more than required.
-                                options.NumberOfPages = totalPages - (i * pagesPerTask);
-                            }
-                            else
-                            {
-                                options.NumberOfPages = pagesPerTask;
-                            }
-                            options.PageNumberStart = i * pagesPerTask + firstPageNB;
-                            task = this.GetNumbersAsync(options);
-                        }
-
-                        task.Wait();
-                        pdfFiles[i].OriginalFullPathName = task.Result;
-                    }
-                ); //Close Parallel.For
-
-
-
-
-
-                result = pdfFiles.Merge(null, false, true, false, false, true);
-                foreach (PDFfile f in pdfFiles)
+                // The chunk files are deleted also when a chunk request or the merge fails.
+                try
                 {
-                    f.Close();
-                    if (File.Exists(f.OriginalFullPathName))
-                        File.Delete(f.OriginalFullPathName);
+                    Parallel.For(
+                        0,
+                        numberOfTasks,
+                        (int i, ParallelLoopState loopState) =>
+                        {
+                            Task<string> task;
+                            lock (options)
+                            {
+                                if (i == numberOfTasks - 1)
+                                {
+                                    //On the last task, use the remaining pages, not one page more than required.
+                                    options.NumberOfPages = totalPages - (i * pagesPerTask);
+                                }
+                                else
+                                {
+                                    options.NumberOfPages = pagesPerTask;
+                                }
+                                options.PageNumberStart = i * pagesPerTask + firstPageNB;
+                                task = this.GetNumbersAsync(options);
+                            }
+
+                            task.Wait();
+                            pdfFiles[i].OriginalFullPathName = task.Result;
+                        }
+                    ); //Close Parallel.For
+
+                    result = pdfFiles.Merge(null, false, true, false, false, true);
+                }
+                finally
+                {
+                    foreach (PDFfile f in pdfFiles)
+                    {
+                        f.Close();
+                        if (File.Exists(f.OriginalFullPathName))
+                            File.Delete(f.OriginalFullPathName);
+                    }
                 }
 
                 pdfFiles.Clear();
@@ -287,6 +292,8 @@ namespace EasyPDF
                 //Clean up on error from web server
                 if (dstFilename != null)
                 {
+                    dstStream?.Dispose();
+                    dstStream = null;
                     if (File.Exists(dstFilename)) File.Delete(dstFilename);
                     dstFilename = null;
                 }
@@ -309,7 +316,8 @@ namespace EasyPDF
         public string GetTOC(string tocjson)
         {
             var task = this.GetTOCAsync(null, tocjson);
-            task.Wait(420000);
+            if (!task.Wait(420000))
+                throw new EasyPDFException(1, "Ingen internet eller timeout");
             var result = task.Result;
             return result;
         }
@@ -317,7 +325,8 @@ namespace EasyPDF
         internal string GetTOC(string tocjson, ServiceContract options)
         {
             var task = this.GetTOCAsync(options, tocjson);
-            task.Wait(420000);
+            if (!task.Wait(420000))
+                throw new EasyPDFException(1, "Ingen internet eller timeout");
             var result = task.Result;
             return result;
         }
@@ -378,6 +387,8 @@ namespace EasyPDF
                 //Clean up on error from web server
                 if (dstFilename != null)
                 {
+                    dstStream?.Dispose();
+                    dstStream = null;
                     if (File.Exists(dstFilename)) File.Delete(dstFilename);
                     dstFilename = null;
                 }
@@ -399,14 +410,16 @@ namespace EasyPDF
         public string GetLegalBinderProjectPage(string json)
         {
             var task = this.GetLegalBinderProjectPageAsync(null, json);
-            task.Wait(10000);
+            if (!task.Wait(10000))
+                throw new EasyPDFException(1, "Ingen internet eller timeout");
             var result = task.Result;
             return result;
         }
         internal string GetLegalBinderProjectPage(ServiceContract options, string json)
         {
             var task = this.GetLegalBinderProjectPageAsync(options, json);
-            task.Wait(10000);
+            if (!task.Wait(10000))
+                throw new EasyPDFException(1, "Ingen internet eller timeout");
             var result = task.Result;
             return result;
         }
@@ -468,6 +481,8 @@ namespace EasyPDF
                 //Clean up on error response from web server
                 if (dstFilename != null)
                 {
+                    dstStream?.Dispose();
+                    dstStream = null;
                     if (File.Exists(dstFilename)) File.Delete(dstFilename);
                     dstFilename = null;
                 }
@@ -490,7 +505,8 @@ namespace EasyPDF
         public string GetLegalBinderDefaults(string json)
         {
             var task = this.GetLegalBinderDefaultsAsync(null, json);
-            task.Wait(10000);
+            if (!task.Wait(10000))
+                throw new EasyPDFException(1, "Ingen internet eller timeout");
             var result = task.Result;
             return result;
         }
@@ -498,7 +514,8 @@ namespace EasyPDF
         internal string GetLegalBinderDefaults(ServiceContract options, string json)
         {
             var task = this.GetLegalBinderDefaultsAsync(options, json);
-            task.Wait(10000);
+            if (!task.Wait(10000))
+                throw new EasyPDFException(1, "Ingen internet eller timeout");
             var result = task.Result;
             return result;
         }
