@@ -35,13 +35,11 @@ namespace EasyPDF
         {
             if (args.OldItems != null)
             {
-                // Children handlers are detached only on Remove and attached only on Add. Replace
-                // and Reset do not change subscriptions, so they are not adjusted for those
-                // actions.
+                // Children handlers are detached from the old items and attached to the new ones, so
+                // Replace and Move are covered too. Reset has no OldItems: ClearItems detaches them.
                 foreach (EasyBookmark item in args.OldItems.Cast<EasyBookmark>())
                 {
-                    if (args.Action == NotifyCollectionChangedAction.Remove)
-                        item.Children.SomethingChanged -= Children_SomethingChanged;
+                    item.Children.SomethingChanged -= Children_SomethingChanged;
                 }
             }
 
@@ -49,8 +47,7 @@ namespace EasyPDF
             {
                 foreach (EasyBookmark item in args.NewItems.Cast<EasyBookmark>())
                 {
-                    if (args.Action == NotifyCollectionChangedAction.Add)
-                        item.Children.SomethingChanged += Children_SomethingChanged;
+                    item.Children.SomethingChanged += Children_SomethingChanged;
                 }
             }
             //Call the event
@@ -186,14 +183,16 @@ namespace EasyPDF
 
         protected override void ClearItems()
         {
-            // Each bookmark's delegates are cut and its child list emptied before the base clear,
-            // so no cleared item can still set this list's flags.
+            // Each bookmark's delegates and child-list handler are cut and its child list emptied
+            // before the base clear, so no cleared item can still set this list's flags or raise
+            // its events.
             foreach (EasyBookmark bm in this)
             {
                 bm.delegateIsFrontpageSet = null;
                 bm.delegateIsTableOfContentSet = null;
                 if (bm.Children != null && bm.Children.Count > 0)
                     bm.Children.Clear();
+                bm.Children.SomethingChanged -= Children_SomethingChanged;
             }
             base.ClearItems();
             // The flags are reset only after the items are gone, because base.ClearItems raises a

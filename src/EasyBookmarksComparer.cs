@@ -34,7 +34,7 @@ namespace EasyPDF
 
         public void Dispose()
         {
-            table.Clear();
+            table?.Clear();
             table = null;
         }
          
@@ -54,10 +54,10 @@ namespace EasyPDF
             }
             else if (a != null && b != null)
             {
-                // A non-Document bookmark compares equal to everything, with no direction applied,
-                // so this comparer does not fix its position after a sort.
+                // A non-Document bookmark is ordered by its type, with no direction applied: front
+                // page, table of content, time schedule, headings, then the documents.
                 if (a.BookmarkType != EasyBookmarkType.Document || b.BookmarkType != EasyBookmarkType.Document)
-                    return 0;
+                    return a.BookmarkType.CompareTo(b.BookmarkType);
 
                 if (SortBy == EasyBookmarksSortBy.Annex)
                     result = NaturalStringCompare(a.Annex, b.Annex);
@@ -116,16 +116,17 @@ namespace EasyPDF
 
             for (int i = 0; i < xParts.Length && i < yParts.Length; i++)
             {
-                if (xParts[i] != yParts[i])
-                    return PartCompare(xParts[i], yParts[i]);
+                int partResult = PartCompare(xParts[i], yParts[i]);
+                if (partResult != 0)
+                    return partResult;
             }
 
-            // When all shared parts match, the string with more parts comes first, so "A" sorts
-            // after "A1".
+            // When all shared parts match, the string with fewer parts comes first, so "A" sorts
+            // before "A1".
             if (xParts.Length < yParts.Length)
-                return 1;
-            else if (xParts.Length > yParts.Length)
                 return -1;
+            else if (xParts.Length > yParts.Length)
+                return 1;
 
             return 0;
         }
@@ -135,8 +136,7 @@ namespace EasyPDF
             int value;
             // Parts are compared as numbers only when both parse as int. Otherwise, including
             // digit runs beyond int range, CompareTo uses the current culture. Equal numbers such
-            // as "02" and "2" return 0, and the caller then returns 0 without looking at later
-            // parts.
+            // as "02" and "2" return 0, and the caller then goes on to the later parts.
             if (!int.TryParse(left, out value))
                 return left.CompareTo(right);
 

@@ -309,9 +309,9 @@ namespace EasyPDF.Helpers
             finally
             {
                 // This also rewinds after a failure. The null check matters because a null stream
-                // has already thrown inside the try. A non-seekable stream makes this Seek throw,
-                // and that exception leaves the method despite the catch.
-                if (inOutXfdfStream != null)
+                // has already thrown inside the try. A non-seekable or disposed stream has failed
+                // in the try as well and is not rewound, so the method still returns false.
+                if (inOutXfdfStream != null && inOutXfdfStream.CanSeek)
                     inOutXfdfStream.Seek(0, SeekOrigin.Begin);
             }
         }
@@ -357,7 +357,7 @@ namespace EasyPDF.Helpers
             }
             finally
             {
-                if (inOutXfdfStream != null)
+                if (inOutXfdfStream != null && inOutXfdfStream.CanSeek)
                     inOutXfdfStream.Seek(0, SeekOrigin.Begin);
             }
         }

@@ -173,8 +173,7 @@ namespace EasyPDF.InterProcessCommunication
         /// </summary>
         public static bool SendToPDFPlusPlus(string fullpath, string defaultName = null, string reference = "", IPCFileAction fileAction = IPCFileAction.ApplicationDefault)
         {
-            if (!IsPDFPlusPlusAvailable()) return false;
-            var handle = PDFPlusPlusMainWindowHandle;
+            var handle = GetHandleToPDFPlusPlus();
             if (handle != IntPtr.Zero)
             {
                 if (defaultName == null)

@@ -32,6 +32,20 @@ namespace EasyPDF.Tests
         }
 
         [Fact]
+        public void SortsMixedTypesWithOtherTypesFirstAndDisposesDateComparer()
+        {
+            var front = new EasyBookmark { BookmarkType = EasyBookmarkType.Frontpage, Title = "f" };
+            var heading = new EasyBookmark { BookmarkType = EasyBookmarkType.Heading, Title = "h" };
+            var list = new EasyBookmarks { Doc("c", date: new DateTime(2021, 1, 1)), heading, Doc("a", date: new DateTime(2019, 1, 1)), front };
+
+            list.SortByDate();
+            Assert.Equal("f,h,a,c", Titles(list));
+            list.SortByDate(asc: false);
+            Assert.Equal("f,h,c,a", Titles(list));
+            new EasyBookmarksComparer().Dispose(); // Date mode builds no table
+        }
+
+        [Fact]
         public void FrontPageAndTocFlagsFollowInsertRemoveReplaceTypeChangeAndClear()
         {
             var front = new EasyBookmark { BookmarkType = EasyBookmarkType.Frontpage, Title = "front" };

@@ -75,6 +75,25 @@ namespace EasyPDF.Tests
         }
 
         [Fact]
+        public void SendingOneFileUsesTheHandleFromAPing()
+        {
+            // A probe just ran, so within the next second the ping's handle is used unprobed.
+            typeof(PDFPlusPlusCommunication).GetField("_lastpoll", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, System.Diagnostics.Stopwatch.StartNew());
+            PDFPlusPlusCommunication.LastReceiveHandle = (IntPtr)78;
+            PDFPlusPlusCommunication.LastVersionNumber = "2.1.0";
+            try
+            {
+                PDFPlusPlusCommunication.SendToPDFPlusPlus("/tmp/a.pdf"); // Mono's SendMessage answers 0: no receiver here
+                Assert.Equal((IntPtr)78, PDFPlusPlusCommunication.LastSendHandle);
+            }
+            finally
+            {
+                PDFPlusPlusCommunication.LastReceiveHandle = PDFPlusPlusCommunication.LastSendHandle = IntPtr.Zero;
+                PDFPlusPlusCommunication.LastVersionNumber = null;
+            }
+        }
+
+        [Fact]
         public void PingReceivedRaisesAvailabilityUpdateOnTheDispatcher()
         {
             if (System.Windows.Application.Current == null)
