@@ -213,6 +213,10 @@ namespace EasyPDF
                 throw;
             }
 
+            // Files this method loads itself are disposed after saving (or after a failure) when
+            // optimisation is off, or right after being added when it is on. Files the caller had
+            // already loaded stay open.
+            List<PDFfile> clearUpPDF = new List<PDFfile>();
             try { 
                 using (Syncfusion.Pdf.PdfDocument doc = new Syncfusion.Pdf.PdfDocument())
                 {
@@ -220,10 +224,6 @@ namespace EasyPDF
                     if (memoryOptimised || !Environment.Is64BitProcess)
                         doc.EnableMemoryOptimization = true;
 
-                    // Files this method loads itself are disposed after saving when optimisation
-                    // is off, or right after being added when it is on. Files the caller had
-                    // already loaded stay open.
-                    List<PDFfile> clearUpPDF = new List<PDFfile>();
                     EasyBookmarks FilenameBookmarks = null;
  
                     for (int i = 0; i < this.Count; i++)
@@ -392,7 +392,7 @@ namespace EasyPDF
                         {
                             // Any failure is ignored and the file is saved unflattened.
                             if (flattenAnnotations)
-                                foreach (Syncfusion.Pdf.PdfLoadedPage page in doc.Pages)
+                                foreach (Syncfusion.Pdf.PdfPage page in doc.Pages)
                                     page.Annotations.Flatten = true;
                         }
                         catch (Exception)
@@ -421,6 +421,8 @@ namespace EasyPDF
             }
             catch (Exception ex)
             {
+                foreach (PDFfile file in clearUpPDF)
+                    file.Dispose();
                 // A failing error report must not hide the original exception; throw keeps its
                 // stack trace.
                 try

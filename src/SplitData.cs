@@ -48,10 +48,11 @@ namespace EasyPDF
 
 
         /// <summary>
-        /// An explicit name wins. Otherwise the name comes from the resource format, with Pagelist
-        /// as argument 0 and BaseName as argument 1. On every read, each character not allowed in a
-        /// file or path name becomes "_", so "part?1" gives "part_1". The setter stores and
-        /// compares the raw value.
+        /// An explicit name wins. Otherwise the name is BaseName, or the resource name without its
+        /// extension, then a space, Pagelist and the resource name's extension, so Pagelist "4"
+        /// gives "SplitResult 4.pdf". On every read, each character not allowed in a file or path
+        /// name becomes "_", so "part?1" gives "part_1". The setter stores and compares the raw
+        /// value.
         /// </summary>
         public string ResultingFilename
         {
@@ -64,7 +65,8 @@ namespace EasyPDF
                 }
                 else
                 {
-                    reslt = string.Format(EasyPDF.Resources.EasyResources.SplitDefaultResultFilename, Pagelist, BaseName);
+                    string resourceName = EasyPDF.Resources.EasyResources.SplitDefaultResultFilename;
+                    reslt = (BaseName ?? Path.GetFileNameWithoutExtension(resourceName)) + " " + Pagelist + Path.GetExtension(resourceName);
                 }
                 // Remove illegal characters from resultingFilename
                 string illegalInFileName = (new string(System.IO.Path.GetInvalidFileNameChars()) + new string(System.IO.Path.GetInvalidPathChars()));

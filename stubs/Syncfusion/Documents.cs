@@ -187,7 +187,7 @@ namespace Syncfusion.Pdf
                 {
                     var p = Doc.AddPage(src.Pages[i]);
                     map[src.Pages[i]] = p;
-                    PageList.Add(new PdfLoadedPage(this, p));
+                    PageList.Add(new PdfPage(this, p));
                 }
                 if (importBookmarks) CopyOutlines(src.Outlines, Doc.Outlines, map);
                 if (ldoc.attachments != null && attachmentsFrom.Add(ldoc))
@@ -219,13 +219,13 @@ namespace Syncfusion.Pdf
         /// <summary>A blank page of PageSettings.Size; its graphics start inside the margins.</summary>
         public PdfPage Add()
         {
-            PdfLoadedPage page = null;
+            PdfPage page = null;
             owner.Change(() =>
             {
                 var p = owner.Doc.AddPage();
                 p.Width = XUnit.FromPoint(owner.PageSettings.Size.Width);
                 p.Height = XUnit.FromPoint(owner.PageSettings.Size.Height);
-                page = new PdfLoadedPage(owner, p) { Origin = new PointF(owner.PageSettings.Margins.Left, owner.PageSettings.Margins.Top) };
+                page = new PdfPage(owner, p) { Origin = new PointF(owner.PageSettings.Margins.Left, owner.PageSettings.Margins.Top) };
                 owner.PageList.Add(page);
             });
             return page;

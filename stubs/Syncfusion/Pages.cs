@@ -33,7 +33,7 @@ namespace Syncfusion.Pdf
         public PdfLoadedAnnotationCollection Annotations => new PdfLoadedAnnotationCollection(this);
     }
 
-    /// <summary>Every page the stand-in makes is a loaded page, also those of a new document, which the merge walks as loaded pages.</summary>
+    /// <summary>A page of a loaded document; the pages of a new document are plain pages, as in the library.</summary>
     public partial class PdfLoadedPage : PdfPage
     {
         internal PdfLoadedPage(PdfDocumentBase owner, PS.PdfPage page) : base(owner, page) { }

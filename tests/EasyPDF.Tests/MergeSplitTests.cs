@@ -121,11 +121,13 @@ namespace EasyPDF.Tests
             file.SplitCollection.Add(new SplitData { Pagelist = "1-2", ResultingFilename = "A.pdf" });
             file.SplitCollection.Add(new SplitData { Pagelist = "3,5", ResultingFilename = "A.pdf" });
             file.SplitCollection.Add(new SplitData { Pagelist = "4" });
+            file.SplitCollection.Add(new SplitData { Pagelist = "1", BaseName = "s" });
             var parts = new EasyPDFMethods().SplitPDF(file, outdir);
-            Assert.Equal(new[] { "A.pdf", "A(2).pdf", "SplitResult.pdf" }.Select(n => Path.Combine(outdir, n)), parts);
+            Assert.Equal(new[] { "A.pdf", "A(2).pdf", "SplitResult 4.pdf", "s 1.pdf" }.Select(n => Path.Combine(outdir, n)), parts);
             Assert.Equal(new[] { 301, 302 }, TestPdf.Widths(parts[0]));
             Assert.Equal(new[] { 303, 305 }, TestPdf.Widths(parts[1]));
             Assert.Equal(new[] { 304 }, TestPdf.Widths(parts[2]));
+            Assert.Equal(new[] { 301 }, TestPdf.Widths(parts[3]));
             Assert.Equal("Good", file.SplitCollection[1].StatusString);
         }
 
