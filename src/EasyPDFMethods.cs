@@ -115,6 +115,8 @@ namespace EasyPDF
 
         internal string ProcessPDF()
         {
+            string filename = "";
+            PdfLoadedDocument ldocStampSource = null;
             try
             {
                 // Stamping and OCR below touch one document from several threads.
@@ -157,19 +159,22 @@ namespace EasyPDF
                 float pageNumberMarginTop = Helpers.Converters.ConvertMMToPt(pdfFile.PageNumberMarginTop);
                 float pageNumberMarginRight = Helpers.Converters.ConvertMMToPt(pdfFile.PageNumberMarginRight);
 
-                // Normalizes the range: start is at least 1, end is within PageCount, and end is
-                // never below start. Example: on a 10-page file, start 0 and end 0 become 1..10.
+                // Normalizes the range: start is at least 1 and at most PageCount, end is within
+                // PageCount, and end is never below start. Example: on a 10-page file, start 0 and
+                // end 0 become 1..10, and start 12 becomes 10..10.
+                if (pdfFile.PageRangeStart > pdfFile.PageCount) pdfFile.PageRangeStart = pdfFile.PageCount;
                 if (pdfFile.PageRangeStart <= 0) pdfFile.PageRangeStart = 1;
                 if (pdfFile.PageRangeEnd <= 0 || pdfFile.PageRangeEnd > pdfFile.PageCount) pdfFile.PageRangeEnd = pdfFile.PageCount;
                 if (pdfFile.PageRangeStart > pdfFile.PageRangeEnd) pdfFile.PageRangeEnd = pdfFile.PageRangeStart;
 
 
-                string filename = "";
-                PdfLoadedDocument ldocStampSource = null;
                 PdfLoadedDocument blankDoc = null;
                 string blankFilename = null;
                 ProgressStatus.Reset();
                 ProgressStatus.SubmitPeriodic = true;
+                // Detaching first keeps the handlers from piling up when the file is processed again.
+                pdfFile.StampProgressUpdate -= ProgressStatus.UpdateProcesStatus;
+                pdfFile.PagenumberProgressUpdate -= ProgressStatus.UpdateProcesStatus;
                 pdfFile.StampProgressUpdate += ProgressStatus.UpdateProcesStatus;
                 pdfFile.PagenumberProgressUpdate += ProgressStatus.UpdateProcesStatus;
                 // The file polls this instance's cancellation check during its own work.
@@ -180,8 +185,15 @@ namespace EasyPDF
                 if (pdfFile.SaveAsFilename != null && OriginalFilename != null && pdfFile.LoadPDF())
                 {
                     updateProgressInfo(EasyProcessType.ApplyStamp, 0, 0, EasyPDFStatusMessage.ProcesBeingPrepared, "", true);
-                    // OCR runs before the range is trimmed and over the same page range.
-                    if (performOCR) OCRscanPDF(pdfFile.OCRLanguage);
+                    // OCR runs before the range is trimmed and over the same page range. If it
+                    // fails, which it has already reported, the error is shown, the file is
+                    // disposed and an empty string is returned, as when the stamp cannot be fetched.
+                    if (performOCR && !OCRscanPDF(pdfFile.OCRLanguage))
+                    {
+                        updateProgressInfo(EasyProcessType.PerformOCR, 0, 0, EasyPDFStatusMessage.ErrorOccured);
+                        pdfFile.Dispose();
+                        return "";
+                    }
 
                     // Inclusive count of pages in the range. Example: 3..7 gives 5.
                     options.NumberOfPages = pdfFile.PageRangeEnd - (pdfFile.PageRangeStart - 1);
@@ -204,10 +216,12 @@ namespace EasyPDF
                         if (options.ApplyStamp == true)
                         {
                             filename = service.getStamp(options);
-                            // If the stamp cannot be fetched, the error is reported, the file is
-                            // disposed and an empty string is returned instead of throwing.
+                            // If the stamp cannot be fetched, the error is reported, periodic
+                            // reporting stops, the file is disposed and an empty string is returned
+                            // instead of throwing.
                             if (!File.Exists(filename))
                             {
+                                ProgressStatus.SubmitPeriodic = false;
                                 updateProgressInfo(EasyProcessType.ApplyStamp, 0, 0, EasyPDFStatusMessage.ErrorOccured);
                                 CommunicationService.submitErrorReport(new EasyPDFException(2, "Fejl ved hentning af stempel"), pdfFile);
                                 pdfFile.Dispose();
@@ -266,8 +280,10 @@ namespace EasyPDF
                             pdfFile.ApplyPageNumbers();
                     }
 
-                    // On cancellation the output is not saved, but the cleanup below still runs.
-                    if (IsCancellationPending())
+                    // On cancellation the output is not saved and the file is not reported as
+                    // completed, but the cleanup below still runs.
+                    bool cancelled = IsCancellationPending();
+                    if (cancelled)
                     {
                         ProgressStatus.SubmitPeriodic = false;
                         updateProgressInfo(EasyProcessType.ApplyStamp, 0, 0, EasyPDFStatusMessage.Cancelled, "", true);
@@ -335,18 +351,27 @@ namespace EasyPDF
                         blankFilename = null;
                     }
 
-                    pdfFile.StatusString = "Good";
-                    ProgressStatus.SubmitPeriodic = false;
-                    updateProgressInfo(EasyProcessType.ApplyStamp, 100, 100, EasyPDFStatusMessage.Completed, "", true);
+                    if (!cancelled)
+                    {
+                        pdfFile.StatusString = "Good";
+                        ProgressStatus.SubmitPeriodic = false;
+                        updateProgressInfo(EasyProcessType.ApplyStamp, 100, 100, EasyPDFStatusMessage.Completed, "", true);
+                    }
                 }
 
+                // Also stops periodic reporting when the file could not be loaded.
+                ProgressStatus.SubmitPeriodic = false;
                 return pdfFile.SaveAsFilename;
             }
             catch
             {
-                // Periodic reporting is stopped before rethrowing so that no further reports are
-                // sent for a failed run.
+                // Periodic reporting is stopped, and the stamp source, its temporary file and the
+                // file's document are released, before rethrowing, so that no further reports are
+                // sent and nothing is left open for a failed run.
                 ProgressStatus.SubmitPeriodic = false;
+                ldocStampSource?.Close(true);
+                if (File.Exists(filename)) File.Delete(filename);
+                pdfFile?.Dispose();
                 throw;
             }
         }
@@ -361,9 +386,10 @@ namespace EasyPDF
             string destFile = srcfilename;
             if (File.Exists(srcfilename))
             {
+                PdfLoadedDocument document = null;
                 try
                 {
-                    PdfLoadedDocument document = new PdfLoadedDocument(srcfilename);
+                    document = new PdfLoadedDocument(srcfilename);
                     // A full rewrite instead of an incremental update lets compression apply to
                     // the whole file.
                     document.FileStructure.IncrementalUpdate = false;
@@ -379,6 +405,8 @@ namespace EasyPDF
                 }
                 catch (Exception ex)
                 {
+                    // The document is closed so that the file is not left locked.
+                    document?.Close(true);
                     try { CommunicationService.submitErrorReport(ex); } catch { }
                 }
             }
@@ -559,19 +587,26 @@ namespace EasyPDF
 
                                 }
 
-                                processor.PerformOCR(param_pdfFile.ldoc, pageStart, pageEnd, _ocrData, true);
-                                // Original images are restored after recognition. A failed restore
-                                // is only traced, and the enlarged image stays in the page.
-                                foreach (Tuple<int, Image> item in lowqualityImageList)
+                                try
                                 {
-                                    try
+                                    processor.PerformOCR(param_pdfFile.ldoc, pageStart, pageEnd, _ocrData, true);
+                                }
+                                finally
+                                {
+                                    // Original images are restored after recognition, also when it
+                                    // fails. A failed restore is only traced, and the enlarged image
+                                    // stays in the page.
+                                    foreach (Tuple<int, Image> item in lowqualityImageList)
                                     {
-                                        var bitmapReplacement = new PdfBitmap(item.Item2);
-                                        pg.ReplaceImage(item.Item1, bitmapReplacement);
-                                    }
-                                    catch
-                                    {
-                                        Trace.WriteLine("Cannot restore load image");
+                                        try
+                                        {
+                                            var bitmapReplacement = new PdfBitmap(item.Item2);
+                                            pg.ReplaceImage(item.Item1, bitmapReplacement);
+                                        }
+                                        catch
+                                        {
+                                            Trace.WriteLine("Cannot restore load image");
+                                        }
                                     }
                                 }
 
@@ -649,7 +684,7 @@ namespace EasyPDF
 
         /// <summary>
         /// Progress of the merge is forwarded while it runs. The temporary collection is disposed
-        /// afterwards.
+        /// afterwards, also when the merge fails.
         /// </summary>
         public string MergePDFs(List<String> pdfFilenames, string dstFilename = null)
         {
@@ -657,11 +692,16 @@ namespace EasyPDF
             pdfFiles.ProgressUpdate += ProgressStatus_ProgressUpdate;
             foreach (String filename in pdfFilenames)
                 pdfFiles.Add(new PDFfile() { OriginalFullPathName = filename });
-            string outputFilename = pdfFiles.Merge(dstFilename, memoryOptimised: false);
-            pdfFiles.ProgressUpdate -= ProgressStatus_ProgressUpdate;
-            pdfFiles.DisposeAll();
-            pdfFiles.Clear();
-            return outputFilename;
+            try
+            {
+                return pdfFiles.Merge(dstFilename, memoryOptimised: false);
+            }
+            finally
+            {
+                pdfFiles.ProgressUpdate -= ProgressStatus_ProgressUpdate;
+                pdfFiles.DisposeAll();
+                pdfFiles.Clear();
+            }
         }
 
         /// <summary>
@@ -670,9 +710,14 @@ namespace EasyPDF
         public string MergePDFs(PDFfiles pdfFiles, string dstFilename = null)
         {
             pdfFiles.ProgressUpdate += ProgressStatus_ProgressUpdate;
-            string outputFilename = pdfFiles.Merge(dstFilename, memoryOptimised: false);
-            pdfFiles.ProgressUpdate -= ProgressStatus_ProgressUpdate;
-            return outputFilename;
+            try
+            {
+                return pdfFiles.Merge(dstFilename, memoryOptimised: false);
+            }
+            finally
+            {
+                pdfFiles.ProgressUpdate -= ProgressStatus_ProgressUpdate;
+            }
         }
 
         /// <summary>

@@ -109,11 +109,13 @@ namespace EasyPDF
             EasyProgressReport easyProgressReport = new EasyProgressReport();
             easyProgressReport.CurrentProgressAmount = 0;
             easyProgressReport.TotalProgressAmount = 0;
-            easyProgressReport.StatusMessage = _latestProgressInfo.StatusMessage;
-            easyProgressReport.CurrentProgressMessage = _latestProgressInfo.ExtraMessage;
-            easyProgressReport.ProcessType = _latestProgressInfo.ProcessType;
             lock (Status)
             {
+                // The latest update is read under the lock its writers hold, so its fields belong
+                // to one update.
+                easyProgressReport.StatusMessage = _latestProgressInfo.StatusMessage;
+                easyProgressReport.CurrentProgressMessage = _latestProgressInfo.ExtraMessage;
+                easyProgressReport.ProcessType = _latestProgressInfo.ProcessType;
                 foreach (var item in Status)
                 {
                     easyProgressReport.CurrentProgressAmount += item.Value.CurrentCompleted;
@@ -139,7 +141,8 @@ namespace EasyPDF
         {
             if (_reportlock == null)
             {
-                _reportlock = new object();
+                // Only the first of threads arriving together stores its lock object.
+                System.Threading.Interlocked.CompareExchange(ref _reportlock, new object(), null);
             }
 
             lock (_reportlock)
@@ -155,7 +158,9 @@ namespace EasyPDF
         private bool _periodicsubmit;
         /// <summary>
         /// When true, a report is sent every 200 ms on a timer thread; false stops it. The timer is
-        /// created on the first set and reused afterwards.
+        /// created on the first set and reused afterwards. Its handler holds this object only
+        /// weakly, so a running timer does not keep a dropped object alive, and the finalizer
+        /// stops the timer.
         /// </summary>
         public bool SubmitPeriodic
         {
@@ -173,7 +178,8 @@ namespace EasyPDF
                         // The timer starts idle, and only setting the property to true runs it.
                         this._timer.AutoReset = false;
                         this._timer.Enabled = false;
-                        this._timer.Elapsed += this._timer_Elapsed;
+                        WeakReference<EasyPDFStatus> weakThis = new WeakReference<EasyPDFStatus>(this);
+                        this._timer.Elapsed += (sender, e) => { if (weakThis.TryGetTarget(out EasyPDFStatus status)) status._timer_Elapsed(sender, e); };
                     }
                 }
                 _periodicsubmit = value;

@@ -114,14 +114,22 @@ namespace EasyPDF
             // That is the fifth page of the batch starting at 701.
             int fileindex = (pagenumber - firstpage) / nbOfPagesPerFile;
             int relativit = ((pagenumber - firstpage) % nbOfPagesPerFile);
-            if (!TemplateSourceFiles.ContainsKey(fileindex) || TemplateSourceFiles[fileindex] == null)
+            // The dictionary is read under the lock the download jobs fill it under, but the wait
+            // is outside it, so that the job can add its document.
+            bool loaded;
+            lock (_additemlock)
+                loaded = TemplateSourceFiles.ContainsKey(fileindex) && TemplateSourceFiles[fileindex] != null;
+            if (!loaded)
             {
                 // Blocks for at most 120 s until that batch's job has set its event.
                 manualResetEventSlims[fileindex].Wait(120000);
             }
-            if (TemplateSourceFiles.ContainsKey(fileindex) && TemplateSourceFiles[fileindex] != null && TemplateSourceFiles[fileindex].Pages.Count > relativit)
+            lock (_additemlock)
             {
-                return TemplateSourceFiles[fileindex].Pages[relativit];
+                if (TemplateSourceFiles.ContainsKey(fileindex) && TemplateSourceFiles[fileindex] != null && TemplateSourceFiles[fileindex].Pages.Count > relativit)
+                {
+                    return TemplateSourceFiles[fileindex].Pages[relativit];
+                }
             }
             return null;
         }

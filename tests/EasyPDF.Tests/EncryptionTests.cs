@@ -69,5 +69,21 @@ namespace EasyPDF.Tests
             Assert.Equal(EasyPDFStatusMessage.StampingPage, reported.StatusMessage);
             Assert.Equal("a.pdf", reported.CurrentProgressMessage);
         }
+
+        [Fact]
+        public void ADroppedStatusStillSubmittingPeriodicallyIsCollected()
+        {
+            // Made on a thread of its own, whose stack is gone after Join, so no stale slot holds it.
+            WeakReference dropped = null;
+            var thread = new System.Threading.Thread(() => dropped = new WeakReference(new EasyPDFStatus { SubmitPeriodic = true }));
+            thread.Start();
+            thread.Join();
+            for (int i = 0; i < 10 && dropped.IsAlive; i++)
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+            Assert.False(dropped.IsAlive);
+        }
     }
 }

@@ -135,15 +135,20 @@ namespace EasyPDF.Tests
         }
 
         [Fact]
-        public void CancellationLeavesNoSavedFile()
+        public void CancellationLeavesNoSavedFileAndReportsNoCompletion()
         {
             var methods = new EasyPDFMethods { delegateCancelPending = () => true };
+            var reports = new List<EasyProgressReport>();
+            methods.ProgressUpdate += r => { lock (reports) reports.Add(r); };
             var file = Annex(2);
             file.MustApplyPageNumbers = true;
 
             string saved = methods.ProcessPDF(file);
 
             Assert.False(File.Exists(saved));
+            Assert.NotEqual("Good", file.StatusString);
+            Assert.Contains(reports, r => r.StatusMessage == EasyPDFStatusMessage.Cancelled);
+            Assert.DoesNotContain(reports, r => r.StatusMessage == EasyPDFStatusMessage.Completed);
         }
     }
 }
