@@ -186,10 +186,12 @@ namespace EasyPDF
                 {
                     updateProgressInfo(EasyProcessType.ApplyStamp, 0, 0, EasyPDFStatusMessage.ProcesBeingPrepared, "", true);
                     // OCR runs before the range is trimmed and over the same page range. If it
-                    // fails, which it has already reported, the error is shown, the file is
-                    // disposed and an empty string is returned, as when the stamp cannot be fetched.
+                    // fails, which it has already reported, periodic reporting stops, the error is
+                    // shown, the file is disposed and an empty string is returned, as when the stamp
+                    // cannot be fetched.
                     if (performOCR && !OCRscanPDF(pdfFile.OCRLanguage))
                     {
+                        ProgressStatus.SubmitPeriodic = false;
                         updateProgressInfo(EasyProcessType.PerformOCR, 0, 0, EasyPDFStatusMessage.ErrorOccured);
                         pdfFile.Dispose();
                         return "";
