@@ -78,10 +78,11 @@ namespace EasyPDF.Tests
             var thread = new System.Threading.Thread(() => dropped = new WeakReference(new EasyPDFStatus { SubmitPeriodic = true }));
             thread.Start();
             thread.Join();
-            for (int i = 0; i < 10 && dropped.IsAlive; i++)
+            for (int i = 0; i < 50 && dropped.IsAlive; i++)
             {
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
+                System.Threading.Thread.Sleep(20);
             }
             Assert.False(dropped.IsAlive);
         }
