@@ -26,8 +26,8 @@ namespace EasyPDF
             if (_bindinglock == null)
                 _bindinglock = new Object();
 
-            // This lets WPF bindings read the collection while it is changed from other threads,
-            // provided writers lock on the same object.
+            // This lets WPF bindings read the collection while it is changed from other threads:
+            // every write below (insert, remove, replace, move, clear) takes the same lock.
             BindingOperations.EnableCollectionSynchronization(this, _bindinglock);
         }
 
@@ -194,7 +194,7 @@ namespace EasyPDF
                     bm.Children.Clear();
                 bm.Children.SomethingChanged -= Children_SomethingChanged;
             }
-            base.ClearItems();
+            lock (_bindinglock) base.ClearItems();
             // The flags are reset only after the items are gone, because base.ClearItems raises a
             // Reset event, not Remove.
             IsFrontpageSet = false;
@@ -210,7 +210,7 @@ namespace EasyPDF
                 IsFrontpageSet = true;
             if (item.BookmarkType == EasyBookmarkType.TableOfContent)
                 IsTableOfContentSet = true;
-            base.InsertItem(index, item);
+            lock (_bindinglock) base.InsertItem(index, item);
         }
 
         protected override void RemoveItem(int index)
@@ -231,7 +231,7 @@ namespace EasyPDF
             // Detaching stops a removed bookmark from changing this list's flags later.
             this[index].delegateIsFrontpageSet = null;
             this[index].delegateIsTableOfContentSet = null;
-            base.RemoveItem(index);
+            lock (_bindinglock) base.RemoveItem(index);
         }
 
         /// <summary>
@@ -255,7 +255,12 @@ namespace EasyPDF
             if (item.BookmarkType == EasyBookmarkType.TableOfContent)
                 IsTableOfContentSet = true;
 
-            base.SetItem(index, item);
+            lock (_bindinglock) base.SetItem(index, item);
+        }
+
+        protected override void MoveItem(int oldIndex, int newIndex)
+        {
+            lock (_bindinglock) base.MoveItem(oldIndex, newIndex);
         }
     }
 }
