@@ -5,8 +5,8 @@ using System.Windows.Data;
 namespace EasyPDF.Helpers
 {
     /// <summary>
-    /// The factor 2.8346457 is 72 points per inch divided by 25.4 mm per inch. It appears as a
-    /// literal in all three classes here, so change them together.
+    /// All three classes here use Configuration.mm2pt, 72 points per inch divided by 25.4 mm per
+    /// inch.
     /// </summary>
     internal static class Converters
     {
@@ -18,7 +18,7 @@ namespace EasyPDF.Helpers
         public static float ConvertMMToPt(float mm)
         {
             // Example: 210 mm gives about 595.28 pt.
-            return mm * 2.8346457f;
+            return mm * Configuration.mm2pt;
         }
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace EasyPDF.Helpers
         {
             // Example: 595.28 pt gives about 210 mm. Float rounding means a round trip can differ
             // in the last digits.
-            return pt / 2.8346457f;
+            return pt / Configuration.mm2pt;
         }
     }
 
@@ -50,7 +50,7 @@ namespace EasyPDF.Helpers
             if (!(value is float)) return 0f;
 
             // All good so far - we're ok.
-            return (float)value * 2.8346457f;
+            return (float)value * Configuration.mm2pt;
         }
 
         public object ConvertBack(object value, Type targetType = null, object parameter = null, CultureInfo culture = null)
@@ -59,7 +59,7 @@ namespace EasyPDF.Helpers
             if (!(value is float)) return 0f;
 
             // All good so far - we're ok.
-            return (float)value / 2.8346457f;
+            return (float)value / Configuration.mm2pt;
         }
         #endregion
     }
@@ -79,7 +79,7 @@ namespace EasyPDF.Helpers
             if (!(value is float)) return 0f;
 
             // All good so far - we're ok.
-            return (float)value * 2.8346457f;
+            return (float)value * Configuration.mm2pt;
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace EasyPDF.Helpers
             if (!(value is float)) return 0f;
 
             // All good so far - we're ok.
-            return (float)value / 2.8346457f;
+            return (float)value / Configuration.mm2pt;
         }
     }
 }
