@@ -1009,7 +1009,7 @@ namespace EasyPDF
             set
             {
                 value = Math.Min(Math.Max(value, 2), Environment.ProcessorCount);
-                setConfigurations(nameof(MaxDegreeOfParallelism), (float) value);
+                setConfigurations(nameof(MaxDegreeOfParallelism), value);
                 NotifyPropertyChanged(nameof(MaxDegreeOfParallelism));
             }
         }
@@ -1751,7 +1751,7 @@ namespace EasyPDF
                     }
 
                     if (pro.Secondlines != null)
-                        SecondLines = (List<string>) pro.Secondlines.ToList();
+                        SecondLines = pro.Secondlines.ToList();
 
                     if (SecondLines == null)
                         SecondLines = new List<string>();
@@ -1809,7 +1809,7 @@ namespace EasyPDF
                             AnnexLines = null;
                         }
 
-                        AnnexLines = (List<string>) pro.Annexlines.ToList();
+                        AnnexLines = pro.Annexlines.ToList();
                     }
 
                     if (AnnexLines == null)
@@ -2093,7 +2093,7 @@ namespace EasyPDF
                         // the previous or built-in margin stays.
                         if (v!=null && int.TryParse(v, out res))
                             setSetServerConfigurations(stampMarginTop,
-                            (float) res);
+                            res);
                     }
 
                     {
@@ -2101,7 +2101,7 @@ namespace EasyPDF
                         int res;
                         if (v != null && int.TryParse(v, out res))
                             setSetServerConfigurations(stampMarginRight,
-                            (float)res);
+                            res);
                     }
                 }
                 catch
@@ -2110,7 +2110,7 @@ namespace EasyPDF
                 }
                 #endregion
 
-                #region PagenumberMable
+                #region pagenumbermargins
                 
                 try
                 {
@@ -2119,7 +2119,7 @@ namespace EasyPDF
                         int res;
                         if (v != null && int.TryParse(v, out res))
                             setSetServerConfigurations(pageNumberMarginTop,
-                                (float) res);
+                                res);
                     }
 
                     {
@@ -2127,7 +2127,7 @@ namespace EasyPDF
                         int res;
                         if (v != null && int.TryParse(v, out res))
                             setSetServerConfigurations(pageNumberMarginRight,
-                                (float) res);
+                                res);
                     }
 
                 }
@@ -2140,7 +2140,7 @@ namespace EasyPDF
                 {
                     // Zero or negative values leave the limit unset.
                     if (pro.PagesPerRequest > 0)
-                        setSetServerConfigurations("MaxPagesPerRequest", (float)pro.PagesPerRequest);
+                        setSetServerConfigurations("MaxPagesPerRequest", pro.PagesPerRequest);
                 }
                 catch
                 {
