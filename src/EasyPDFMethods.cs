@@ -246,7 +246,7 @@ namespace EasyPDF
                                 // ignores the loop index i. The loop runs exactly lastpage -
                                 // firstpage times, so every page from firstpage to lastpage - 1 is
                                 // stamped at most once, in the order iterations start.
-                                int iterater = firstpage + Interlocked.Increment(ref count) - 1;
+                                int pageIndex = firstpage + Interlocked.Increment(ref count) - 1;
                                 if (ldocStampSource != null && ldocStampSource.Pages.Count > 0)
                                 {
                                     // A page is stamped if the stamp source has a page for its
@@ -256,12 +256,12 @@ namespace EasyPDF
                                     // 3 with a two-page stamp gives index 2 → stamp 0, index 3 →
                                     // stamp 1, and index 4 → the last stamp if it is within the
                                     // stamp range.
-                                    if ((iterater - (pdfFile.PageRangeStart - 1) < ldocStampSource.Pages.Count) || (iterater >= (pdfFile.StampPageRangeStart - 1) && iterater <= (pdfFile.StampPageRangeEnd - 1)))
+                                    if ((pageIndex - (pdfFile.PageRangeStart - 1) < ldocStampSource.Pages.Count) || (pageIndex >= (pdfFile.StampPageRangeStart - 1) && pageIndex <= (pdfFile.StampPageRangeEnd - 1)))
                                     {
                                         PdfPageBase ppage = null;
-                                        if ((iterater - (pdfFile.PageRangeStart - 1) < ldocStampSource.Pages.Count))
+                                        if ((pageIndex - (pdfFile.PageRangeStart - 1) < ldocStampSource.Pages.Count))
                                         {
-                                            ppage = ldocStampSource.Pages[iterater - (pdfFile.PageRangeStart - 1)];
+                                            ppage = ldocStampSource.Pages[pageIndex - (pdfFile.PageRangeStart - 1)];
                                         }
                                         else
                                         {
@@ -269,7 +269,7 @@ namespace EasyPDF
                                         }
                                         PdfTemplate ptemplate = ppage.CreateTemplate();
                                         string stampnumber = pdfFile.AnnexLine + " " + pdfFile.AnnexNumber;
-                                        pdfFile.Stamp(iterater + 1, ptemplate, options.StampMarginTop, options.StampMarginRight, true, true, false, "Stamp++" + stampnumber, pdfFile.RemoveExistingStamps ? "Stamp++" : null, stampnumber, true, stampnumber, pdfFile.MoveableStamps);
+                                        pdfFile.Stamp(pageIndex + 1, ptemplate, options.StampMarginTop, options.StampMarginRight, true, true, false, "Stamp++" + stampnumber, pdfFile.RemoveExistingStamps ? "Stamp++" : null, stampnumber, true, stampnumber, pdfFile.MoveableStamps);
                                     }
                                 }
                             });
@@ -321,7 +321,7 @@ namespace EasyPDF
                         // Detaching first keeps the handler from being attached twice. It is
                         // detached again after the save.
                         pdfFile.SaveProgress -= saveProgress_EventHandler;
-                        pdfFile.SaveProgress += new PdfDocumentBase.ProgressEventHandler(saveProgress_EventHandler);
+                        pdfFile.SaveProgress += saveProgress_EventHandler;
                         pdfFile.SaveAs();
                         pdfFile.SaveProgress -= saveProgress_EventHandler;
 
@@ -579,9 +579,9 @@ namespace EasyPDF
                                             // back after OCR.
                                             Image img = (Image)pg.ImagesInfo[j].Image.Clone();
                                             lowqualityImageList.Add(new Tuple<int, Image>(pg.ImagesInfo[j].Index, img));
-                                            var bitmpitmg = new Bitmap(img, img.Width * scaleBy, img.Height * scaleBy);
-                                            var bitmapimg = new PdfBitmap(bitmpitmg);
-                                            pg.ReplaceImage(pg.ImagesInfo[j].Index, bitmapimg);
+                                            var enlargedBitmap = new Bitmap(img, img.Width * scaleBy, img.Height * scaleBy);
+                                            var enlargedImage = new PdfBitmap(enlargedBitmap);
+                                            pg.ReplaceImage(pg.ImagesInfo[j].Index, enlargedImage);
                                             lowqualityimage = true;
                                         }
 
@@ -677,8 +677,8 @@ namespace EasyPDF
             if (File.Exists(filename)) return filename;
             PdfDocument doc = new PdfDocument();
             doc.PageSettings.Size = PdfPageSize.A4;
-            PdfSection section = doc.Sections.Add();
-            PdfPage page = doc.Pages.Add();
+            doc.Sections.Add();
+            doc.Pages.Add();
             doc.Save(filename);
             doc.Close(true);
             return filename;
@@ -868,7 +868,7 @@ namespace EasyPDF
             if (srcPage == null || destPage == null) return;
             try
             {
-                foreach (PdfLoadedAnnotation la in (PdfCollection)srcPage.Annotations)
+                foreach (PdfLoadedAnnotation la in srcPage.Annotations)
                 {
                     if (la is PdfLoadedTextWebLinkAnnotation)
                     {
