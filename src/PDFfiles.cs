@@ -84,9 +84,9 @@ namespace EasyPDF
             ProgressUpdate?.Invoke(progressReport);
         }
 
-        private void updateProgressInfo(Reporting.EasyProcessType processType, int completed, int total, EasyPDFStatusMessage statusMessage, string extramassage = "", bool immediately = false)
+        private void updateProgressInfo(Reporting.EasyProcessType processType, int completed, int total, EasyPDFStatusMessage statusMessage, string extraMessage = "", bool immediately = false)
         {
-            ProgressStatus.UpdateProcesStatus(processType, completed, total, statusMessage, extraMessage: extramassage);
+            ProgressStatus.UpdateProcesStatus(processType, completed, total, statusMessage, extraMessage: extraMessage);
             // With periodic submission on, reports are batched unless immediately is set.
             if (immediately || !ProgressStatus.SubmitPeriodic)
                 ProgressStatus.SubmitProgressReport();
@@ -153,8 +153,8 @@ namespace EasyPDF
                                             // "notes.txt" becomes "notes (1).txt", or "notes
                                             // (2).txt" if that is taken too.
                                             bool FilenameInUse = false;
-                                            foreach (Syncfusion.Pdf.Interactive.PdfAttachment destAttachemnt in ldoc.Attachments)
-                                                if (destAttachemnt.FileName == attachment.FileName)
+                                            foreach (Syncfusion.Pdf.Interactive.PdfAttachment destAttachment in ldoc.Attachments)
+                                                if (destAttachment.FileName == attachment.FileName)
                                                 {
                                                     FilenameInUse = true;
                                                     break;

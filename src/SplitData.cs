@@ -58,23 +58,23 @@ namespace EasyPDF
         {
             get
             {
-                string reslt;
+                string result;
                 if (_ResultingFilename != null)
                 {
-                    reslt = _ResultingFilename;
+                    result = _ResultingFilename;
                 }
                 else
                 {
                     string resourceName = EasyPDF.Resources.EasyResources.SplitDefaultResultFilename;
-                    reslt = (BaseName ?? Path.GetFileNameWithoutExtension(resourceName)) + " " + Pagelist + Path.GetExtension(resourceName);
+                    result = (BaseName ?? Path.GetFileNameWithoutExtension(resourceName)) + " " + Pagelist + Path.GetExtension(resourceName);
                 }
                 // Remove illegal characters from resultingFilename
                 string illegalInFileName = (new string(System.IO.Path.GetInvalidFileNameChars()) + new string(System.IO.Path.GetInvalidPathChars()));
 
                 System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex(String.Format("[{0}]", Regex.Escape(illegalInFileName)));
-                reslt = r.Replace(reslt, "_");
+                result = r.Replace(result, "_");
 
-                return reslt;
+                return result;
             }
             set
             {

@@ -113,7 +113,7 @@ namespace EasyPDF
             // Example: with firstpage 1 and 700 per batch, page 705 gives batch 1 and index 4.
             // That is the fifth page of the batch starting at 701.
             int fileindex = (pagenumber - firstpage) / nbOfPagesPerFile;
-            int relativit = ((pagenumber - firstpage) % nbOfPagesPerFile);
+            int indexInFile = ((pagenumber - firstpage) % nbOfPagesPerFile);
             // The dictionary is read under the lock the download jobs fill it under, but the wait
             // is outside it, so that the job can add its document.
             bool loaded;
@@ -126,9 +126,9 @@ namespace EasyPDF
             }
             lock (_additemlock)
             {
-                if (TemplateSourceFiles.ContainsKey(fileindex) && TemplateSourceFiles[fileindex] != null && TemplateSourceFiles[fileindex].Pages.Count > relativit)
+                if (TemplateSourceFiles.ContainsKey(fileindex) && TemplateSourceFiles[fileindex] != null && TemplateSourceFiles[fileindex].Pages.Count > indexInFile)
                 {
-                    return TemplateSourceFiles[fileindex].Pages[relativit];
+                    return TemplateSourceFiles[fileindex].Pages[indexInFile];
                 }
             }
             return null;
