@@ -32,7 +32,7 @@ namespace EasyPDF
         /// These methods handle communication with the EasyPDF++ server
         /// </summary>
 
-        internal static string UrlToApiNoSLL = "http://api.stampservice.example/enc.php";
+        internal static string UrlToApiNoSSL = "http://api.stampservice.example/enc.php";
         private static string _urlToApi = null;
         internal static string UrlToApi {
             get {
@@ -79,7 +79,7 @@ namespace EasyPDF
                         Version = ":ui:" + Configuration.Instance.CurrentUIVersion + ":dll:" + Assembly.GetExecutingAssembly().GetName().Version.ToString(),
                         User = Environment.UserName + "@" + Environment.UserDomainName,
                         Winversion = GetWindowsAndDotNetversions(),
-                        Machinename = Environment.MachineName.ToString(),
+                        Machinename = Environment.MachineName,
                         Environment = Environment.Version.ToString() + " " + getEnvironmentVariables(),
                         Otherid = GetCurrentUserEmail(),
                         Template = options.Template ?? Configuration.Instance.DefaultTemplate,
@@ -249,7 +249,7 @@ namespace EasyPDF
                         Version = ":ui:" + Configuration.Instance.CurrentUIVersion + ":dll:" + Assembly.GetExecutingAssembly().GetName().Version.ToString(),
                         User = Environment.UserName + "@" + Environment.UserDomainName,
                         Winversion = GetWindowsAndDotNetversions(),
-                        Machinename = Environment.MachineName.ToString(),
+                        Machinename = Environment.MachineName,
                         Environment = Environment.Version.ToString() + " " + getEnvironmentVariables(),
                         Otherid = GetCurrentUserEmail(),
                         Template = options.Template ?? Configuration.Instance.DefaultTemplate,
@@ -318,8 +318,7 @@ namespace EasyPDF
             var task = this.GetTOCAsync(null, tocjson);
             if (!task.Wait(420000))
                 throw new EasyPDFException(1, "Ingen internet eller timeout");
-            var result = task.Result;
-            return result;
+            return task.Result;
         }
 
         internal string GetTOC(string tocjson, ServiceContract options)
@@ -327,8 +326,7 @@ namespace EasyPDF
             var task = this.GetTOCAsync(options, tocjson);
             if (!task.Wait(420000))
                 throw new EasyPDFException(1, "Ingen internet eller timeout");
-            var result = task.Result;
-            return result;
+            return task.Result;
         }
         internal async Task<string> GetTOCAsync(ServiceContract options, string tocjson)
         {
@@ -347,7 +345,7 @@ namespace EasyPDF
                         Version = ":ui:" + Configuration.Instance.CurrentUIVersion + ":dll:" + Assembly.GetExecutingAssembly().GetName().Version.ToString(),
                         User = Environment.UserName + "@" + Environment.UserDomainName,
                         Winversion = GetWindowsAndDotNetversions(),
-                        Machinename = Environment.MachineName.ToString(),
+                        Machinename = Environment.MachineName,
                         Environment = Environment.Version.ToString() + " " + getEnvironmentVariables(),
                         Otherid = GetCurrentUserEmail(),
                         Template = options.Template ?? Configuration.Instance.DefaultTemplate,
@@ -412,16 +410,14 @@ namespace EasyPDF
             var task = this.GetLegalBinderProjectPageAsync(null, json);
             if (!task.Wait(10000))
                 throw new EasyPDFException(1, "Ingen internet eller timeout");
-            var result = task.Result;
-            return result;
+            return task.Result;
         }
         internal string GetLegalBinderProjectPage(ServiceContract options, string json)
         {
             var task = this.GetLegalBinderProjectPageAsync(options, json);
             if (!task.Wait(10000))
                 throw new EasyPDFException(1, "Ingen internet eller timeout");
-            var result = task.Result;
-            return result;
+            return task.Result;
         }
         internal async Task<string> GetLegalBinderProjectPageAsync(ServiceContract options, string json)
         {
@@ -441,7 +437,7 @@ namespace EasyPDF
                     Version = ":ui:" + Configuration.Instance.CurrentUIVersion + ":dll:" + Assembly.GetExecutingAssembly().GetName().Version.ToString(),
                     User = Environment.UserName + "@" + Environment.UserDomainName,
                     Winversion = GetWindowsAndDotNetversions(),
-                    Machinename = Environment.MachineName.ToString(),
+                    Machinename = Environment.MachineName,
                     Environment = Environment.Version.ToString() + " " + getEnvironmentVariables(),
                     Otherid = GetCurrentUserEmail(),
                     Template = options.Template ?? Configuration.Instance.DefaultTemplate,
@@ -507,8 +503,7 @@ namespace EasyPDF
             var task = this.GetLegalBinderDefaultsAsync(null, json);
             if (!task.Wait(10000))
                 throw new EasyPDFException(1, "Ingen internet eller timeout");
-            var result = task.Result;
-            return result;
+            return task.Result;
         }
 
         internal string GetLegalBinderDefaults(ServiceContract options, string json)
@@ -516,8 +511,7 @@ namespace EasyPDF
             var task = this.GetLegalBinderDefaultsAsync(options, json);
             if (!task.Wait(10000))
                 throw new EasyPDFException(1, "Ingen internet eller timeout");
-            var result = task.Result;
-            return result;
+            return task.Result;
         }
         internal async Task<string> GetLegalBinderDefaultsAsync(ServiceContract options, string json)
         {
@@ -536,7 +530,7 @@ namespace EasyPDF
                         Version = ":ui:" + Configuration.Instance.CurrentUIVersion + ":dll:" + Assembly.GetExecutingAssembly().GetName().Version.ToString(),
                         User = Environment.UserName + "@" + Environment.UserDomainName,
                         Winversion = GetWindowsAndDotNetversions(),
-                        Machinename = Environment.MachineName.ToString(),
+                        Machinename = Environment.MachineName,
                         Environment = Environment.Version.ToString() + " " + getEnvironmentVariables(),
                         Otherid = GetCurrentUserEmail(),
                         LegalBinderParams = jo
@@ -556,8 +550,7 @@ namespace EasyPDF
                     {
                         if (responseMessage.IsSuccessStatusCode)
                         {
-                            string response = await responseMessage.Content.ReadAsStringAsync().ConfigureAwait(continueOnCapturedContext: false);
-                            return response;
+                            return await responseMessage.Content.ReadAsStringAsync().ConfigureAwait(continueOnCapturedContext: false);
                         }
                         else
                         {
@@ -769,7 +762,7 @@ namespace EasyPDF
                             Assembly.GetExecutingAssembly().GetName().Version.ToString() + " " + (IntPtr.Size == 8 ? "x64" : "x86");
                     sc.User = Environment.UserName + "@" + Environment.UserDomainName;
                     sc.Winversion = GetWindowsAndDotNetversions();
-                    sc.Machinename = Environment.MachineName.ToString();
+                    sc.Machinename = Environment.MachineName;
                     sc.Environment = Environment.Version.ToString() + " " + getEnvironmentVariables(true) + 
                         " dllversion=" + GetDLLVersions() + " redists=" + GetRedistributablesInstalled();
                     sc.Otherid = GetCurrentUserEmail();
@@ -1069,13 +1062,11 @@ namespace EasyPDF
         internal static string PDFActionstoJSON(PDFActions cliActions)
         {
             //Return actions as serialized object
-            var result = JsonConvert.SerializeObject(cliActions, Formatting.Indented, new JsonSerializerSettings
+            return JsonConvert.SerializeObject(cliActions, Formatting.Indented, new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Include,
                 MissingMemberHandling = MissingMemberHandling.Ignore
             });
-
-            return result;
         }
     }
 }

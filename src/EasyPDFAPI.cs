@@ -191,8 +191,7 @@ namespace EasyPDF
 			ms.Close();
 			cs.Close();
 
-			string result = Convert.ToBase64String(cipherBytes, 0, cipherBytes.Length);
-			return result;
+			return Convert.ToBase64String(cipherBytes, 0, cipherBytes.Length);
 		}
 		public static string Decrypt_aes(string cipherText, string iv)
 		{

@@ -122,13 +122,12 @@ namespace EasyPDF
 		/// </summary>
 		internal string ToJson()
         {
-            string payload = JsonConvert.SerializeObject(this, Formatting.Indented,
+            return JsonConvert.SerializeObject(this, Formatting.Indented,
                 new JsonSerializerSettings
                 {
                     NullValueHandling = NullValueHandling.Ignore,
                     MissingMemberHandling = MissingMemberHandling.Ignore
                 });
-            return payload;
         }
 
         /// <summary>

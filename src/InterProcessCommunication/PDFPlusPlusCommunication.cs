@@ -253,7 +253,7 @@ namespace EasyPDF.InterProcessCommunication
             var ptr = GetHandleToPDFPlusPlus();
             // Success means the receiver returned nonzero within 1000 ms. A receiver that handles
             // the ping but returns 0 counts as unreachable.
-            var success = CopyDataMessage.SendMessageTimeout(ptr, hello, (uint)1000);
+            var success = CopyDataMessage.SendMessageTimeout(ptr, hello, 1000);
             return success != IntPtr.Zero;
         }
     }
@@ -380,8 +380,7 @@ namespace EasyPDF.InterProcessCommunication
         /// </summary>
         public static CopyDataStruct LParamToCopyDataStruct(IntPtr lParam)
         {
-            var cds = (CopyDataStruct)Marshal.PtrToStructure(lParam, typeof(CopyDataStruct));
-            return cds;
+            return (CopyDataStruct)Marshal.PtrToStructure(lParam, typeof(CopyDataStruct));
         }
 
         /// <summary>
